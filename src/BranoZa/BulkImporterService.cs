@@ -16,12 +16,14 @@ namespace BranoZa
         public string PackageHash;
         public double X, Y, Z;
         public List<SourcePlacement> Placements = new List<SourcePlacement>();
+        public bool Include = true;
     }
 
     public sealed class BulkScan
     {
         public List<BulkFloorRecord> Records = new List<BulkFloorRecord>();
         public List<string> Errors = new List<string>(), Warnings = new List<string>();
+        public bool IsValid { get { return Errors.Count == 0; } }
     }
 
     internal static class BulkImporterService
