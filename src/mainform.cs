@@ -227,7 +227,7 @@ namespace BranoZa
             };
             catalogGrid.CellDoubleClick += async delegate (object sender, DataGridViewCellEventArgs e)
             {
-                if (e.RowIndex >= 0) await InstallSelectedOnlinePackageAsync();
+                if (e.RowIndex >= 0 && catalogInstallButton.Enabled) await InstallSelectedOnlinePackageAsync();
             };
         }
 
