@@ -93,8 +93,9 @@ namespace BranoZa
         {
             using (TestGame game = new TestGame())
             {
-                Publish(Package("a", "Banshee", "vehicle", 429, "1.0.0", server));
-                OnlinePackage package = (await OnlineCatalogService.GetCatalogAsync("stable"))[0];
+                Publish(Package("a", "Banshee", "vehicle", 429, "1.0.0", server), Package("b", "Cheetah", "vehicle", 415, "1.0.0", server));
+                List<OnlinePackage> packages = await OnlineCatalogService.GetCatalogAsync("stable");
+                OnlinePackage package = packages[0];
                 byte[] dff = await OnlineCatalogService.DownloadAssetAsync(package.DffUrl);
                 byte[] txd = await OnlineCatalogService.DownloadAssetAsync(package.TxdUrl);
 
@@ -104,6 +105,9 @@ namespace BranoZa
                 InstalledOnlinePackage installed = OnlinePackageInstaller.LoadInstalled(game.Game)["a"];
                 Assert.Equal("1.0.0", installed.Version);
                 Assert.Equal("Banshee", installed.Name);
+
+                OnlinePackageInstaller.Install(game.Game, packages[1], dff, txd);
+                Assert.Equal(new[] { "b" }, new List<string>(OnlinePackageInstaller.LoadInstalled(game.Game).Keys));
             }
         }
 

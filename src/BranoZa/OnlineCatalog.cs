@@ -160,6 +160,8 @@ namespace BranoZa
                 archive.Upsert(package.TargetName.ToLowerInvariant() + ".txd", txd);
                 archive.WriteAtomic(archivePath);
                 Dictionary<string, InstalledOnlinePackage> installed = LoadInstalled(gamePath);
+                foreach (string replaced in installed.Values.Where(p => string.Equals(p.TargetName, package.TargetName, StringComparison.OrdinalIgnoreCase)).Select(p => p.Id).ToList())
+                    installed.Remove(replaced);
                 installed[package.Id] = new InstalledOnlinePackage { Id = package.Id, Name = package.Name,
                     Type = package.Type, TargetName = package.TargetName, Version = package.Version,
                     InstalledAt = DateTime.UtcNow.ToString("o", System.Globalization.CultureInfo.InvariantCulture) };
