@@ -453,7 +453,7 @@ namespace BranoZa
                 stateLabel.Text = "INSTALLED";
                 stateLabel.ForeColor = Color.FromArgb(105, 211, 145);
                 output.Text = "SUCCESS\n\n" +
-                    "Installed " + settings.ModelName + ".dff/.txd/.col into SAMP\\custom.img\n" +
+                    "Installed " + settings.ModelName + ".dff/.txd into SAMP\\custom.img and its COL into modloader\\" + ImporterService.CollisionModFolderName + "\\" + ImporterService.SharedCollisionFileName + "\n" +
                     "Registered ID " + settings.ModelId.ToString(System.Globalization.CultureInfo.InvariantCulture) +
                     " in SAMP\\" + ImporterService.GetDefinitionFileName(settings.ModelId) + "\n" +
                     (settings.AddStaticPlacement ? "Added static placement to SAMP\\SAMP.ipl\n" : "Static IPL placement was not requested\n") +

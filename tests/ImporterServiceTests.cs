@@ -15,6 +15,7 @@ namespace BranoZa
                 Analysis result = ImporterService.Analyze(game.Settings());
                 Assert.Empty(result.Errors);
                 Assert.Contains(result.Warnings, w => w.Contains("'source_name' will be repaired to 'my_floor'"));
+                Assert.Contains("Assets will be stored as my_floor.dff/.txd; the COL is merged into modloader\\GalvoRix Floors\\bl_floors.col.", result.Details);
                 Assert.Equal("CreateObject(15065, 1.000000, 2.000000, 3.000000, 0.000000, 0.000000, 90.000000, 300.000000);", result.PawnSnippet);
             }
         }

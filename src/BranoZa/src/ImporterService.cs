@@ -66,7 +66,7 @@ namespace BranoZa {
       }
       if (a.IsValid) {
         a.Details.Add("Model will use ID " + s.ModelId.ToString(Inv) + " in " + GetDefinitionFileName(s.ModelId) + ".");
-        a.Details.Add("Assets will be stored as " + s.ModelName + ".dff/.txd/.col.");
+        a.Details.Add("Assets will be stored as " + s.ModelName + ".dff/.txd; the COL is merged into modloader\\" + CollisionModFolderName + "\\" + SharedCollisionFileName + ".");
         if (!string.Equals(a.ColInternalName, s.ModelName, StringComparison.OrdinalIgnoreCase))
           a.Warnings.Add("COL internal model name '" + a.ColInternalName + "' will be repaired to '" + s.ModelName + "'.");
         a.Details.Add(s.AddStaticPlacement ? "A GTA map placement will be written to SAMP.ipl." : "No IPL placement; create it from Pawn instead.");
