@@ -337,10 +337,10 @@ namespace BranoZa
         {
             string newline = text.Contains("\r\n") ? "\r\n" : "\n";
             List<string> lines = Regex.Split(text, "\\r?\\n").ToList();
-            int instruction = lines.FindIndex(line => line.Trim().Equals("inst", StringComparison.OrdinalIgnoreCase));
-            if (instruction < 0) throw new InvalidDataException("SAMP.ipl has no inst section.");
+            int inst = lines.FindIndex(line => line.Trim().Equals("inst", StringComparison.OrdinalIgnoreCase));
+            if (inst < 0) throw new InvalidDataException("SAMP.ipl has no inst section.");
             int end = -1;
-            for (int i = instruction + 1; i < lines.Count; i++)
+            for (int i = inst + 1; i < lines.Count; i++)
                 if (lines[i].Trim().Equals("end", StringComparison.OrdinalIgnoreCase)) { end = i; break; }
             if (end < 0) throw new InvalidDataException("SAMP.ipl inst section is not terminated.");
             double[] q = ImporterService.Quaternion(placement.RotX, placement.RotY, placement.RotZ);

@@ -37,8 +37,8 @@ namespace BranoZa {
       } else {
         string samp = Path.Combine(s.GamePath, "SAMP");
         if (!File.Exists(Path.Combine(samp, "custom.img"))) a.Errors.Add("SAMP\\custom.img is missing.");
-        string ide0 = GetDefinitionFileName(s.ModelId);
-        if (ide0 != null && !File.Exists(Path.Combine(samp, ide0))) a.Errors.Add("SAMP\\" + ide0 + " is missing.");
+        string ideName = GetDefinitionFileName(s.ModelId);
+        if (ideName != null && !File.Exists(Path.Combine(samp, ideName))) a.Errors.Add("SAMP\\" + ideName + " is missing.");
         if (s.AddStaticPlacement && !File.Exists(Path.Combine(samp, "SAMP.ipl"))) a.Errors.Add("SAMP\\SAMP.ipl is missing.");
       }
       ValidateAsset(s.DffPath, ".dff", 0x10, "DFF", a);

@@ -244,15 +244,15 @@ namespace BranoZa
             top.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 84));
             int r = 0;
             AddPathRow(top, ref r, "Floor folder", bulkFolder, true, "Folder containing PWN files with CreateDynamicObject placements");
-            FlowLayoutPanel idRow = NewFlow();
-            AddMini(idRow, "Draw", bulkDrawDistance);
+            FlowLayoutPanel modeRow = NewFlow();
+            AddMini(modeRow, "Draw", bulkDrawDistance);
             bulkRecursive.Text = "Include subfolders + deduplicate";
             bulkRecursive.Checked = true;
             bulkRecursive.AutoSize = true;
             bulkRecursive.ForeColor = Color.White;
             bulkRecursive.Margin = new Padding(8, 6, 0, 0);
-            idRow.Controls.Add(bulkRecursive);
-            AddControlRow(top, ref r, "Mode", idRow, "Uses the original GTA model IDs from each PWN; no custom DFF, TXD, COL, or new IDs");
+            modeRow.Controls.Add(bulkRecursive);
+            AddControlRow(top, ref r, "Mode", modeRow, "Uses the original GTA model IDs from each PWN; no custom DFF, TXD, COL, or new IDs");
             Label mapping = new Label { Text = "Interior IDs are read from // interior id N headers or legacy intID_N filenames.", AutoSize = true, ForeColor = Muted, Margin = new Padding(0, 6, 0, 0) };
             AddControlRow(top, ref r, "Detection", mapping, "Every source object keeps its exact model, position, and rotation");
 
