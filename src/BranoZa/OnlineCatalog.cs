@@ -11,7 +11,7 @@ namespace BranoZa
 {
     internal static class OnlineCatalogService
     {
-        public const string PortalUrl = "https://catalog.example";
+        public const string DefaultServerUrl = "https://catalog.example";
         private const int MaximumAssetBytes = 256 * 1024 * 1024;
 
         public static async Task<List<OnlinePackage>> GetCatalogAsync(string channel)
@@ -103,7 +103,7 @@ namespace BranoZa
 
         private static string GetBaseUrl()
         {
-            string url = PortalUrl;
+            string url = DefaultServerUrl;
             string configured = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "importer-server.txt");
             if (File.Exists(configured))
                 url = File.ReadAllText(configured).Trim().TrimEnd('/');
