@@ -241,7 +241,7 @@ namespace BranoZa
                     oldModelNames.Add(match.Groups["name"].Value.Trim());
                 archive.Entries.RemoveAll(e => {
                     string ext = Path.GetExtension(e.Name);
-                    return e.Name.Equals("bl_floors.col", StringComparison.OrdinalIgnoreCase) ||
+                    return e.Name.Equals(ImporterService.SharedCollisionFileName, StringComparison.OrdinalIgnoreCase) ||
                         ((ext.Equals(".dff", StringComparison.OrdinalIgnoreCase) || ext.Equals(".txd", StringComparison.OrdinalIgnoreCase) || ext.Equals(".col", StringComparison.OrdinalIgnoreCase)) && oldModelNames.Contains(Path.GetFileNameWithoutExtension(e.Name)));
                 });
                 foreach (string oldName in oldModelNames) { ide = ImporterService.RemoveIdeModel(ide, oldName); customIde = ImporterService.RemoveIdeModel(customIde, oldName); }
@@ -260,7 +260,7 @@ namespace BranoZa
                             throw new InvalidDataException("Cannot resolve native model name for ID " + placement.ModelId.ToString(Inv) + ".");
                         const int nativeIplArea = 500;
                         ipl = AppendNativePlacement(ipl, record, placement, nativeName, i + 1, nativeIplArea);
-                        reportCsv.Append(placement.ModelId.ToString(Inv)).Append(',').Append(nativeName).Append(',').Append(record.Interior.ToString(Inv)).Append(",500,")
+                        reportCsv.Append(placement.ModelId.ToString(Inv)).Append(',').Append(nativeName).Append(',').Append(record.Interior.ToString(Inv)).Append(',').Append(nativeIplArea.ToString(Inv)).Append(',')
                             .Append(ImporterService.F(placement.X)).Append(',').Append(ImporterService.F(placement.Y)).Append(',').Append(ImporterService.F(placement.Z)).Append(',')
                             .Append(ImporterService.F(placement.RotX)).Append(',').Append(ImporterService.F(placement.RotY)).Append(',').Append(ImporterService.F(placement.RotZ)).Append(',')
                             .Append('"').Append(record.PwnPath.Replace("\"", "\"\"")).Append("\"\r\n");
