@@ -69,7 +69,7 @@ namespace BranoZa
                 f.Flush(true);
             }
             Read(tmp); // validate before replacing the user's archive
-            File.Copy(tmp,path,true); File.Delete(tmp);
+            if(File.Exists(path)) File.Replace(tmp,path,null); else File.Move(tmp,path);
         }
     }
 }

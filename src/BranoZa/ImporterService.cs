@@ -352,15 +352,13 @@ namespace BranoZa {
     internal static void WriteAtomic(string path, string text) {
       string tmp = path + ".bli.tmp";
       File.WriteAllText(tmp, text, new UTF8Encoding(false));
-      File.Copy(tmp, path, true);
-      File.Delete(tmp);
+      if (File.Exists(path)) File.Replace(tmp, path, null); else File.Move(tmp, path);
     }
 
     internal static void WriteAtomicBytes(string path, byte[] data) {
       string tmp = path + ".bli.tmp";
       File.WriteAllBytes(tmp, data);
-      File.Copy(tmp, path, true);
-      File.Delete(tmp);
+      if (File.Exists(path)) File.Replace(tmp, path, null); else File.Move(tmp, path);
     }
     internal static void TryRestore(string source, string target) { try { if (File.Exists(source)) File.Copy(source, target, true); } catch { } }
     internal static void TryDelete(string path) { try { if (File.Exists(path)) File.Delete(path); } catch { } }
